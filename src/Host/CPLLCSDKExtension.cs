@@ -22,7 +22,7 @@ using System.Reflection;
 using System.Threading;
 
 namespace SOLNOTEC.SDK.Host {
-	public class CPLLCSDKExtension : CPLLCSDKExtensionBase {
+	public class CPLLCSDKExtension : CPLLCSDKExtensionBase, ICPLLCOwner {
 		/// <summary>
 		/// SOLNOTECPolling.ambient is set before anything else, so polling objects created during
 		/// construction see this instance; failures in the body are reported through onException
@@ -372,7 +372,7 @@ namespace SOLNOTEC.SDK.Host {
 
 			return handleApplyConfigurationItemsReturn();
 		}
-		protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func) {
+		public void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func) {
 			onConsole?.Invoke("establishConfiguration");
 			CPLLCIO.fillIn(nd.Args.Definition.Items);
 			ConfigurationController = new DelegateDataDrivenConfigurationController(nd.Args, func, null, null);
