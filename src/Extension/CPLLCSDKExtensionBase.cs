@@ -23,10 +23,8 @@ namespace SOLNOTEC.SDK.Extension {
 	public class CPLLCSDKExtensionBase : DriverEntity, IDisposable {
 		public CPLLCSDKExtensionBase(DriverControllerCreationArgs args, DriverImplementationResources resources, string version) {
 			Resources = resources;
-			Version = version;
 		}
 
-		public string Version { get; }
 		public DriverEntity Entity;
 		public CPLLCSDKExtensionBase Base;
 		public SOLNOTECBaseDevice Device;

@@ -12,7 +12,7 @@ namespace SOLNOTEC.License {
 		private readonly Timer _timer;
 		private readonly int _period;
 		private string _id, _bundle, _key;
-		private bool _checking;
+		private bool _started;
 
 		public LicenseKey(Assembly assembly, int seconds) {
 			_id = assembly.GetName().Name;
@@ -35,8 +35,8 @@ namespace SOLNOTEC.License {
 		/// </summary>
 		public void applyKey(bool hasKey, bool changed, string key) {
 			_key = hasKey ? key : null;
-			if (changed || !_checking) {
-				_checking = true;
+			if (changed || !_started) {
+				_started = true;
 				check(null);
 				_timer.Change(_period, _period);
 			}
