@@ -10,16 +10,13 @@ namespace SOLNOTEC.SDK.Extension {
 	public class CPLLCSDKExtensionUIButtonList {
 		private readonly List<CPLLCSDKExtensionUIButtonList> _panel;
 		private readonly int _maximum;
-		public readonly string CoverType, Name;
 
 		/// <summary>
-		/// maximum caps the entries shown; number is how many rows the owning list has.
+		/// maximum caps the entries shown.
 		/// </summary>
 		public CPLLCSDKExtensionUIButtonList(List<CPLLCSDKExtensionUIButtonList> panel, string coverType, int maximum, string item, int number) {
 			_panel = panel;
 			_maximum = maximum;
-			CoverType = coverType;
-			Name = item;
 		}
 
 		public List<string> Buttons { get; private set; } = new List<string>();
