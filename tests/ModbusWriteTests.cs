@@ -41,14 +41,15 @@ public class ModbusWriteTests {
 	public void PressesWriteCoilRegisterAndRegisters() {
 		using ModbusDevice device = new ModbusDevice(0);
 		DriverController driver = Driver.create();
-		Driver.apply(driver, "127.0.0.1", device.Port.ToString(), "Lamp,,boolean,5,on", "", "Level,,int16 Array,10,-1", "Scene,,uint16 Array,20,1,2,3");
-		for (int i = 0; i < 3; i++) {
+		Driver.apply(driver, "127.0.0.1", device.Port.ToString(), "Lamp,,boolean,5,on", "", "Level,,int16 Array,10,-1", "Scene,,uint16 Array,20,1,2,3", "Single,,uint16,30,7");
+		for (int i = 0; i < 4; i++) {
 			Driver.list(driver).Press(i);
 		}
 		((IDisposable)driver.Entity).Dispose();
 		Assert.True(device.Coils[5]);
 		Assert.Equal(65535, device.Registers[10]);
 		Assert.Equal(new ushort[] { 1, 2, 3 }, device.Registers.Skip(20).Take(3));
+		Assert.Equal(7, device.Registers[30]);
 	}
 
 	[Fact]

@@ -173,8 +173,8 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusWrite {
 				return;
 			}
 
-			// "boolean" or "bool" writes a coil and the two array types write registers; any other
-			// type string is rejected before a connection is made.
+			// "boolean" or "bool" writes a coil and the 16-bit types, plain or array, write
+			// registers; any other type string is rejected before a connection is made.
 			bool isCoil = dataType == "boolean" || dataType == "bool";
 			bool coilValue = false;
 			ushort[] uintValues = null;
@@ -183,7 +183,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusWrite {
 					onConsole?.Invoke("Extension:onWriteDequeued() parameter \"" + param + "\" invalid boolean value \"" + valueStr + "\"!");
 					return;
 				}
-			} else if (dataType == "uint16 array" || dataType == "int16 array") {
+			} else if (dataType == "uint16" || dataType == "int16" || dataType == "uint16 array" || dataType == "int16 array") {
 				uintValues = arrayFrom(valueStr);
 				if (uintValues == null) {
 					onConsole?.Invoke("Extension:onWriteDequeued() parameter \"" + param + "\" invalid 16-bit array values \"" + valueStr + "\"!");
