@@ -153,7 +153,7 @@ namespace SOLNOTEC.SDK.Host {
 		/// <summary>
 		/// Runs a scheduled link only while the extension is open and its sequence is still
 		/// current. This thread is marked as the link thread for the duration, so nested linkAgain
-		/// calls can be checked, and the mark is cleared even if link throws.
+		/// calls can be checked, and its own mark is cleared even if link throws.
 		/// </summary>
 		private void linkAttempt(Action link, int sequence) {
 			onConsole?.Invoke(string.Format("linkAttempt({0})", sequence));
@@ -166,7 +166,9 @@ namespace SOLNOTEC.SDK.Host {
 				link?.Invoke();
 			} finally {
 				lock (linkLock) {
-					inLinkThread = null;
+					if (object.ReferenceEquals(inLinkThread, Thread.CurrentThread)) {
+						inLinkThread = null;
+					}
 				}
 			}
 		}
