@@ -76,8 +76,9 @@ public class SdkTests {
 		probe.failures["Host"] = "initial failure attempting to communicate";
 		probe.failures["Port"] = "bad port";
 		probe.again(() => { });
-		Assert.Equal(new[] { "Port" }, probe.apply(ApplyConfigurationAction.ValidatePageContents, "Settings", null).Keys);
-		Assert.Equal(2, probe.apply(ApplyConfigurationAction.ValidatePageContents, "Settings", null).Count);
+		Dictionary<string, DriverEntityValue?> none = new Dictionary<string, DriverEntityValue?>();
+		Assert.Equal(new[] { "Port" }, probe.apply(ApplyConfigurationAction.ValidatePageContents, "Settings", none).Keys);
+		Assert.Equal(2, probe.apply(ApplyConfigurationAction.ValidatePageContents, "Settings", none).Count);
 	}
 
 	[Fact]

@@ -82,7 +82,7 @@ namespace SOLNOTEC.SDK.Extension {
 			foreach (CPLLCSDKAttribute attribute in Attributes.Values) {
 				attribute.Changed = false;
 			}
-			foreach (KeyValuePair<string, DriverEntityValue?> kvp in values ?? new Dictionary<string, DriverEntityValue?>()) {
+			foreach (KeyValuePair<string, DriverEntityValue?> kvp in values) {
 				Attributes[kvp.Key] = new CPLLCSDKAttribute { Changed = nd.setValue(kvp.Key, kvp.Value?.ToString()) };
 			}
 			return handleApplyConfigurationItemsReturn();

@@ -1,8 +1,8 @@
 /*
  * An extension's fixed settings, filled by its defaults(). isTcp adds the Host and Port items
- * (defHost, defPort) to the settings page, licenseKey and licenseBundle identify it to LicenseKey,
- * coverType styles its UI lists and hasUi keeps its UI page; the prompt and def fields are plain
- * values for the host's UI.
+ * (defHost, defPort) to the settings page, licenseKey and licenseBundle identify it to LicenseKey
+ * and hasUi keeps its UI page; coverType, the titles and the prompt and def fields are plain values
+ * for the host's UI.
  */
 namespace SOLNOTEC.SDK.Host {
 	public class CPLLCSDKDeviceSettings {
