@@ -3,7 +3,6 @@
  * by casting _list, tracing calls to the console.
  */
 using SOLNOTEC.SDK.Extension;
-using static SOLNOTEC.SDK.Device.CPLLCSDKDeviceButtonList;
 
 namespace SOLNOTEC.SDK.Device
 {
@@ -19,8 +18,7 @@ namespace SOLNOTEC.SDK.Device
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
             onConsole?.Invoke($"{this.GetType()} {getDevice().Name} {item} {number}");
-            var newListExtension = new CPLLCSDKExtensionUIListInterlock(getPanel(), getConfig().coverType, 100, item, number);
-            return newListExtension;
+            return new CPLLCSDKExtensionUIListInterlock(getPanel(), getConfig().coverType, 100, item, number);
         }
 
         public string Current

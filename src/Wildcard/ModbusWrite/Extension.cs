@@ -42,7 +42,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusWrite {
 				// The component list drives the buttons. Its Parameters name the row columns that
 				// onWriteDequeued reads by index: 0 name, 2 data type, 3 address, 4 value; the
 				// description column is not used for writing.
-				_componentList = new CPLLCSDKDeviceButtonList(this, (SOLNOTECListButtonsDevice)(object)Device, "Components", 10);
+				_componentList = new CPLLCSDKDeviceButtonList(this, (SOLNOTECListButtonsDevice)Device, "Components", 10);
 				_componentList.onConsole = toConsole;
 				_componentList.onException = onException;
 				_componentList.Parameters = new string[] {
