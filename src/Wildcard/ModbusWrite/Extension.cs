@@ -136,7 +136,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusWrite {
 
 			// Server ID defaults to 1 and is limited to 0–255, the range of the one-byte Modbus
 			// unit identifier.
-			nd.addNumber("Server ID", "Server ID (decimal)", "Default Server ID (decimal)", 1, 0, 255, true, false);
+			nd.addNumber("Server ID", "Server ID (decimal)", "Default Server ID (decimal)", 1, 0, byte.MaxValue, true, false);
 		}
 
 		#endregion
@@ -163,12 +163,12 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusWrite {
 			string valueStr = values.Length > 4 ? values[4].Trim() : string.Empty;
 
 			// Clamped into a byte: a stored 300 becomes 255 and -5 becomes 0.
-			byte serverID = (byte)Math.Max(0L, Math.Min(255L, nd.getLong("Server ID")));
+			byte serverID = (byte)Math.Max(0L, Math.Min(byte.MaxValue, nd.getLong("Server ID")));
 
 			int address;
 			// The address must parse as a decimal integer in 0–65535; anything else drops the
 			// write.
-			if (!int.TryParse(addressStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out address) || address < 0 || address > 65535) {
+			if (!int.TryParse(addressStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out address) || address < 0 || address > ushort.MaxValue) {
 				onConsole?.Invoke("Extension:onWriteDequeued() parameter \"" + param + "\" invalid register address=\"" + addressStr + "\"!");
 				return;
 			}
