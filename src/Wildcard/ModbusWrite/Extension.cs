@@ -282,7 +282,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusWrite {
 					action == DataDrivenConfigurationController.ApplyConfigurationAction.CancelPage && stepId == "Testing";
 
 				// A missing host or a port outside 1–65535 adds the invalid IP address error.
-				if (eDict.Count == 0 & configs && !isGood()) {
+				if (eDict.Count == 0 && configs && !isGood()) {
 					invalidIPAddress();
 				}
 
